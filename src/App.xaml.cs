@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VelvoLin
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -383,7 +383,7 @@ namespace VelvoLin
                                     MessageBox.Show("Unable to generate file：" + fileName);
                                     return;
                                 }
-                                bw.BaseStream.Write(fileDat, cnt, (int)spi_we.file_size);
+                                bw.BaseStream.Write(fileDat, cnt, (int)spi_we.file_size + 8);
                                 bw.Close();
                             }
                             cnt = cnt + (int)spi_we.file_size + 8;

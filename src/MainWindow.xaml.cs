@@ -926,9 +926,9 @@ namespace VelvoLin
             //--------- 生成图片列表 -----------------
             string[] pics = textBoxAnimation.Text.Split(';');
             // sort images by number in filename ascending;
-            pics = pics.OrderBy(s => Int32.Parse(Regex.Match(s, @"\d+").Value)).ToArray<string>();
+            pics = pics.OrderBy(s => Int32.Parse(Regex.Match(System.IO.Path.GetFileName(s), @"\d+").Value)).ToArray<string>();
 
-            // Paths were ordered by the number in the first digit run of each path, so frame2
+            // Paths were ordered by the number in the first digit run of each file name, so frame2
             // sorts before frame10 as a number, not as text.
             if (pics.Length == 0)
             {

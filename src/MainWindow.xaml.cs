@@ -333,6 +333,8 @@ namespace VelvoLin
             fileDat = new byte[fi.Length];
             br.BaseStream.Read(fileDat, 0, fileDat.Length);
             br.Close();
+            // The earlier UI's entries no longer match fileDat; Generate UI waits for this file to load.
+            buttonGenerateUI.IsEnabled = false;
 
             spi_file_head_t spi_we = new spi_file_head_t();
             byte[] ppt = new byte[Marshal.SizeOf(spi_we)];
@@ -745,6 +747,13 @@ namespace VelvoLin
                         ui_header[i].offset = cnt;
                         cnt = cnt + ppt.Length + ret;
                     }
+                    else
+                    {
+                        // generatePicDat has shown the error; no file is written.
+                        bw.Close();
+                        File.Delete(tempOutputFileName);
+                        return;
+                    }
                 }
             }
 
@@ -926,7 +935,15 @@ namespace VelvoLin
             //--------- 生成图片列表 -----------------
             string[] pics = textBoxAnimation.Text.Split(';');
             // sort images by number in filename ascending;
-            pics = pics.OrderBy(s => Int32.Parse(Regex.Match(System.IO.Path.GetFileName(s), @"\d+").Value)).ToArray<string>();
+            try
+            {
+                pics = pics.OrderBy(s => Int32.Parse(Regex.Match(System.IO.Path.GetFileName(s), @"\d+").Value)).ToArray<string>();
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("Please number the pictures in their file names");
+                return;
+            }
 
             // Paths were ordered by the number in the first digit run of each file name, so frame2
             // sorts before frame10 as a number, not as text.
@@ -970,9 +987,22 @@ namespace VelvoLin
             byte[] ppt = new byte[Marshal.SizeOf(spi_we)];
 
             // The frame size comes from the logo width and height boxes.
-            int ww = Convert.ToInt32(textBoxLogoWidth.Text);
-            int hh = Convert.ToInt32(textBoxLogoHeight.Text);
-            UInt32 currdelay = Convert.ToUInt32(textBoxAnimationRate.Text);
+            int ww = 0;
+            int hh = 0;
+            UInt32 currdelay = 0;
+            try
+            {
+                ww = Convert.ToInt32(textBoxLogoWidth.Text);
+                hh = Convert.ToInt32(textBoxLogoHeight.Text);
+                currdelay = Convert.ToUInt32(textBoxAnimationRate.Text);
+            }
+            catch (Exception)
+            {
+                bw.Close();
+                File.Delete(tmpFileName);
+                MessageBox.Show("Please enter the correct resolution and frame rate");
+                return;
+            }
 
             for (int i = 0; i < picNums; i++)
             {
@@ -1000,6 +1030,13 @@ namespace VelvoLin
                     // 200, and a rate of 0 falls back to 200.
                     ui_header[k].reserved = currdelay > 0 ? 1000 / currdelay : 200;
                     cnt = cnt + ppt.Length + ret;
+                }
+                else
+                {
+                    // generatePicDat has shown the error; no file is written.
+                    bw.Close();
+                    File.Delete(tmpFileName);
+                    return;
                 }
 
             }

@@ -463,6 +463,7 @@ namespace VelvoLin
                     else
                     {
                         MessageBox.Show("Format error, unable to generate picture:" + fileName);
+                        bitm.Dispose();
                         return false;
                     }
                 }
@@ -503,6 +504,7 @@ namespace VelvoLin
             catch (Exception)
             {
                 MessageBox.Show("Cann't save file" + fileName);
+                bitm.Dispose();
                 return false;
             }
         }
@@ -548,10 +550,10 @@ namespace VelvoLin
                 try
                 {
                     int index = 0;
-                    bitm = new System.Drawing.Bitmap(fileName);
                     // The stretched copy replaces bitm, so the pixel loop walks exactly width x
-                    // height pixels.
-                    bitm = KiResizeImage(bitm, width, height);
+                    // height pixels. The loaded picture is disposed at once, releasing its file.
+                    using (System.Drawing.Bitmap original = new System.Drawing.Bitmap(fileName))
+                        bitm = KiResizeImage(original, width, height);
                     if (bitm == null)
                     {
                         MessageBox.Show("Cannot zoom file:" + fileName);
@@ -585,6 +587,7 @@ namespace VelvoLin
                             tmpdat[index++] = tempDat;
                         }
                     }
+                    bitm.Dispose();
 
                     int m = 0;
                     int beginIndex = 0;
@@ -1215,8 +1218,9 @@ namespace VelvoLin
                         url_array[currPageIndex] = textBoxPageURL.Text;
                         try
                         {
-                            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(dlg.FileName);
-                            imageNewPage.Source = ChangeBitmapToImageSource(KiResizeImage(bmp, ui_h.x_width, ui_h.y_height));
+                            using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(dlg.FileName))
+                            using (System.Drawing.Bitmap resized = KiResizeImage(bmp, ui_h.x_width, ui_h.y_height))
+                                imageNewPage.Source = ChangeBitmapToImageSource(resized);
                             Thickness ms = new Thickness();
                             // 378 is imageNewPage's top margin in the XAML, so the new picture
                             // lines up with the original page's position.
@@ -1273,8 +1277,9 @@ namespace VelvoLin
                         url_array[currPageIndex] = textBoxPageURL.Text;
                         try
                         {
-                            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(dlg.FileName);
-                            imageNewPage.Source = ChangeBitmapToImageSource(KiResizeImage(bmp, ui_h.x_width, ui_h.y_height));
+                            using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(dlg.FileName))
+                            using (System.Drawing.Bitmap resized = KiResizeImage(bmp, ui_h.x_width, ui_h.y_height))
+                                imageNewPage.Source = ChangeBitmapToImageSource(resized);
                             Thickness ms = new Thickness();
                             ms.Left = ui_h.x_pos + 19;
                             ms.Top = ui_h.y_pos + 378;

@@ -149,37 +149,37 @@ namespace VelvoLin
             br.BaseStream.Read(fileDat, 0, fileDat.Length);
             br.Close();
 
-            spi_file_head_t spi_we = new spi_file_head_t();
-            byte[] ppt = new byte[Marshal.SizeOf(spi_we)];
+            spi_file_head_t spi_h = new spi_file_head_t();
+            byte[] headBytes = new byte[Marshal.SizeOf(spi_h)];
 
-            Buffer.BlockCopy(fileDat, 0, ppt, 0, Marshal.SizeOf(spi_we));
-            spi_we = (spi_file_head_t)BytesToStruct(ppt, Marshal.SizeOf(spi_we), spi_we.GetType());
+            Buffer.BlockCopy(fileDat, 0, headBytes, 0, Marshal.SizeOf(spi_h));
+            spi_h = (spi_file_head_t)BytesToStruct(headBytes, Marshal.SizeOf(spi_h), spi_h.GetType());
             // Header magics ending in 0x0c or 0x78 are both accepted for export.
-            if (spi_we.magic_num == (SPI_FILE_MAGIC_BASE | 0x000c) || spi_we.magic_num == (SPI_FILE_MAGIC_BASE | 0x78))
+            if (spi_h.magic_num == (SPI_FILE_MAGIC_BASE | 0x000c) || spi_h.magic_num == (SPI_FILE_MAGIC_BASE | 0x78))
             {
-                origUIMagicNumber = spi_we.magic_num;
+                origUIMagicNumber = spi_h.magic_num;
                 buttonGenerateUI.IsEnabled = true;
                 ui_head_t ui_h = new ui_head_t();
 
                 for (int i = 0; i < 2000; i++)
                 {
-                    ppt = new byte[Marshal.SizeOf(ui_h)];
-                    Buffer.BlockCopy(fileDat, 8 + i * Marshal.SizeOf(ui_h), ppt, 0, Marshal.SizeOf(ui_h));
-                    ui_h = (ui_head_t)BytesToStruct(ppt, Marshal.SizeOf(ui_h), ui_h.GetType());
+                    headBytes = new byte[Marshal.SizeOf(ui_h)];
+                    Buffer.BlockCopy(fileDat, 8 + i * Marshal.SizeOf(ui_h), headBytes, 0, Marshal.SizeOf(ui_h));
+                    ui_h = (ui_head_t)BytesToStruct(headBytes, Marshal.SizeOf(ui_h), ui_h.GetType());
 
                     if (ui_h.ui_magic == i + UI_BMP_MAGIC_BASE)
                     {
                         if (ui_h.offset < fileDat.Length)
                         {
-                            Buffer.BlockCopy(fileDat, ui_h.offset, ppt, 0, Marshal.SizeOf(spi_we));
-                            spi_we = (spi_file_head_t)BytesToStruct(ppt, Marshal.SizeOf(spi_we), spi_we.GetType());
-                            if (spi_we.magic_num != (UI_BMP_MAGIC_BASE | (uint)i))
+                            Buffer.BlockCopy(fileDat, ui_h.offset, headBytes, 0, Marshal.SizeOf(spi_h));
+                            spi_h = (spi_file_head_t)BytesToStruct(headBytes, Marshal.SizeOf(spi_h), spi_h.GetType());
+                            if (spi_h.magic_num != (UI_BMP_MAGIC_BASE | (uint)i))
                             {
                                 MessageBox.Show("Picture data error:" + i);
                                 continue;
                             }
-                            byte[] pictureDat = new byte[spi_we.file_size];
-                            Buffer.BlockCopy(fileDat, ui_h.offset + Marshal.SizeOf(spi_we), pictureDat, 0, (int)spi_we.file_size);
+                            byte[] pictureDat = new byte[spi_h.file_size];
+                            Buffer.BlockCopy(fileDat, ui_h.offset + Marshal.SizeOf(spi_h), pictureDat, 0, (int)spi_h.file_size);
 
 
                             // Pages placed away from (0,0) get a "__" prefix; the name pattern is
@@ -231,8 +231,8 @@ namespace VelvoLin
             if (index >= maxValidId)
                 return;
 
-            spi_file_head_t t_spi_we = new spi_file_head_t();
-            byte[] bytes = new byte[Marshal.SizeOf(t_spi_we)];
+            spi_file_head_t t_spi_h = new spi_file_head_t();
+            byte[] headBytes = new byte[Marshal.SizeOf(t_spi_h)];
 
             ui_head_t t_ui_h = new ui_head_t();
             byte[] bytes1 = new byte[Marshal.SizeOf(t_ui_h)];
@@ -242,15 +242,15 @@ namespace VelvoLin
             {
                 if (t_ui_h.offset < fileDat.Length)
                 {
-                    Buffer.BlockCopy(fileDat, t_ui_h.offset, bytes, 0, Marshal.SizeOf(t_spi_we));
-                    t_spi_we = (spi_file_head_t)BytesToStruct(bytes, Marshal.SizeOf(t_spi_we), t_spi_we.GetType());
-                    if (t_spi_we.magic_num != (UI_BMP_MAGIC_BASE | (uint)index))
+                    Buffer.BlockCopy(fileDat, t_ui_h.offset, headBytes, 0, Marshal.SizeOf(t_spi_h));
+                    t_spi_h = (spi_file_head_t)BytesToStruct(headBytes, Marshal.SizeOf(t_spi_h), t_spi_h.GetType());
+                    if (t_spi_h.magic_num != (UI_BMP_MAGIC_BASE | (uint)index))
                     {
                         MessageBox.Show("Picture data error:" + index);
                         return;
                     }
-                    byte[] pictureDat = new byte[t_spi_we.file_size];
-                    Buffer.BlockCopy(fileDat, t_ui_h.offset + Marshal.SizeOf(t_spi_we), pictureDat, 0, (int)t_spi_we.file_size);
+                    byte[] pictureDat = new byte[t_spi_h.file_size];
+                    Buffer.BlockCopy(fileDat, t_ui_h.offset + Marshal.SizeOf(t_spi_h), pictureDat, 0, (int)t_spi_h.file_size);
 
                     // The previous stream is closed and the Source cleared before the picture is
                     // regenerated. The same temporary file name may be written again, and an open
@@ -336,18 +336,18 @@ namespace VelvoLin
             // The earlier UI's entries no longer match fileDat; Generate UI waits for this file to load.
             buttonGenerateUI.IsEnabled = false;
 
-            spi_file_head_t spi_we = new spi_file_head_t();
-            byte[] ppt = new byte[Marshal.SizeOf(spi_we)];
+            spi_file_head_t spi_h = new spi_file_head_t();
+            byte[] headBytes = new byte[Marshal.SizeOf(spi_h)];
 
-            Buffer.BlockCopy(fileDat, 0, ppt, 0, Marshal.SizeOf(spi_we));
-            spi_we = (spi_file_head_t)BytesToStruct(ppt, Marshal.SizeOf(spi_we), spi_we.GetType());
+            Buffer.BlockCopy(fileDat, 0, headBytes, 0, Marshal.SizeOf(spi_h));
+            spi_h = (spi_file_head_t)BytesToStruct(headBytes, Marshal.SizeOf(spi_h), spi_h.GetType());
             // Only a header magic ending in 0x0c is accepted here. A file_size smaller than the
             // file length minus the 8-byte header means several UI images were joined. Each is
             // split into its own file, named by the size in its entry 1.
-            if (spi_we.magic_num == (SPI_FILE_MAGIC_BASE | 0x000c))
+            if (spi_h.magic_num == (SPI_FILE_MAGIC_BASE | 0x000c))
             {
                 // 分割文件
-                if (spi_we.file_size + 8 < fi.Length)
+                if (spi_h.file_size + 8 < fi.Length)
                 {
                     if (MessageBox.Show("It is detected that the file contains multiple UIs. The file will be expanded into multiple UI files. Do you want to continue?", "Question", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                     {
@@ -359,9 +359,9 @@ namespace VelvoLin
                         // file_size bytes; cnt steps from one header to the next.
                         while (cnt < fi.Length)
                         {
-                            Buffer.BlockCopy(fileDat, cnt, ppt, 0, Marshal.SizeOf(spi_we));
-                            spi_we = (spi_file_head_t)BytesToStruct(ppt, Marshal.SizeOf(spi_we), spi_we.GetType());
-                            if (spi_we.magic_num != (SPI_FILE_MAGIC_BASE | 0x000c))
+                            Buffer.BlockCopy(fileDat, cnt, headBytes, 0, Marshal.SizeOf(spi_h));
+                            spi_h = (spi_file_head_t)BytesToStruct(headBytes, Marshal.SizeOf(spi_h), spi_h.GetType());
+                            if (spi_h.magic_num != (SPI_FILE_MAGIC_BASE | 0x000c))
                             {
                                 MessageBox.Show("UI error!");
                                 break;
@@ -385,10 +385,10 @@ namespace VelvoLin
                                     MessageBox.Show("Unable to generate file：" + fileName);
                                     return;
                                 }
-                                bw.BaseStream.Write(fileDat, cnt, (int)spi_we.file_size + 8);
+                                bw.BaseStream.Write(fileDat, cnt, (int)spi_h.file_size + 8);
                                 bw.Close();
                             }
-                            cnt = cnt + (int)spi_we.file_size + 8;
+                            cnt = cnt + (int)spi_h.file_size + 8;
                         }
                     }
                     // After splitting nothing stays loaded; the user opens one of the split files
@@ -397,7 +397,7 @@ namespace VelvoLin
                     textBoxOriginalUI.Text = "";
                     return;
                 }
-                origUIMagicNumber = spi_we.magic_num;
+                origUIMagicNumber = spi_h.magic_num;
                 buttonGenerateUI.IsEnabled = true;
                 buttonGoToPage.IsEnabled = true;
                 buttonLastPage.IsEnabled = true;
@@ -410,11 +410,11 @@ namespace VelvoLin
                 // indexing by id rechecks the magic.
                 for (int i = 0; i < 2000; i++)
                 {
-                    ppt = new byte[Marshal.SizeOf(ui_h)];
+                    headBytes = new byte[Marshal.SizeOf(ui_h)];
                     // The entry table starts right after the 8-byte file header, with entry i at 8
                     // + i * sizeof(ui_head_t).
-                    Buffer.BlockCopy(fileDat, 8 + i * Marshal.SizeOf(ui_h), ppt, 0, Marshal.SizeOf(ui_h));
-                    ui_h = (ui_head_t)BytesToStruct(ppt, Marshal.SizeOf(ui_h), ui_h.GetType());
+                    Buffer.BlockCopy(fileDat, 8 + i * Marshal.SizeOf(ui_h), headBytes, 0, Marshal.SizeOf(ui_h));
+                    ui_h = (ui_head_t)BytesToStruct(headBytes, Marshal.SizeOf(ui_h), ui_h.GetType());
                     if (ui_h.ui_magic == i + UI_BMP_MAGIC_BASE)
                     {
                         maxValidId = i + 1;
@@ -439,8 +439,8 @@ namespace VelvoLin
 
             System.Drawing.Color cl;
             int index = 0;
-            ushort temp = 0;
-            ushort temp1 = 0;
+            ushort word = 0;
+            ushort colour = 0;
             // Starts at 1 so the first word is never taken as a count word; -1 means the next word
             // must be a count.
             int cnt = 1;
@@ -449,16 +449,16 @@ namespace VelvoLin
             for (int i = 0; i < data.Length; i = i + 2)
             {
                 // Pixel words are big-endian, high byte first.
-                temp = (ushort)(data[i + 1] + (data[i] << 8));
+                word = (ushort)(data[i + 1] + (data[i] << 8));
 
                 //读取重复次数
                 if (cnt == -1)
                 {
                     // Only a word tagged 0x3xxx may follow a run colour; its low 12 bits plus one
                     // give 1 to 4096 pixels.
-                    if ((temp & 0xf000) == 0x3000)
+                    if ((word & 0xf000) == 0x3000)
                     {
-                        cnt = (temp & 0xfff) + 1;
+                        cnt = (word & 0xfff) + 1;
                     }
                     else
                     {
@@ -467,15 +467,15 @@ namespace VelvoLin
                         return false;
                     }
                 }
-                else if ((temp & SPECIAL_BIT) == SPECIAL_BIT)
+                else if ((word & SPECIAL_BIT) == SPECIAL_BIT)
                 {
-                    temp1 = (ushort)(temp & SPECIAL_BIT_MASK);
+                    colour = (ushort)(word & SPECIAL_BIT_MASK);
                     cnt = -1;
                 }
                 else
                 {
                     cnt = 1;
-                    temp1 = temp;
+                    colour = word;
                 }
                 if (cnt >= 1)
                 {
@@ -483,7 +483,7 @@ namespace VelvoLin
                     {
                         // Each 5- or 6-bit channel is shifted up to 8 bits, so full intensity
                         // comes out as 248 or 252, not 255. 0xF800 decodes to (248, 0, 0).
-                        cl = System.Drawing.Color.FromArgb((int)((temp1 >> (B_BITS + G_BITS)) & B_MASK) << 3, (int)((temp1 >> B_BITS) & G_MASK) << 2, (int)(temp1 & B_MASK) << 3);
+                        cl = System.Drawing.Color.FromArgb((int)((colour >> (B_BITS + G_BITS)) & B_MASK) << 3, (int)((colour >> B_BITS) & G_MASK) << 2, (int)(colour & B_MASK) << 3);
 
                         bitm.SetPixel(index % w, index / w, cl);
                         index++;
@@ -538,7 +538,7 @@ namespace VelvoLin
 
         //根据图像文件生成图片数据
         //return 文件大小, if error return -1
-        private int generatePicDat(int width, int height, string fileName, byte[] dat, bool lowRevolution)
+        private int generatePicDat(int width, int height, string fileName, byte[] dat, bool lowResolution)
         {
 
             System.Drawing.Bitmap bitm;
@@ -567,7 +567,7 @@ namespace VelvoLin
                         for (int j = 0; j < bitm.Width; j++)
                         {
                             System.Drawing.Color color = bitm.GetPixel(j, i);
-                            if (lowRevolution)
+                            if (lowResolution)
                             {
                                 // Low-resolution mode also clears the two lowest bits of each
                                 // 5-bit channel, leaving 8 levels per channel. Neighbouring pixels
@@ -702,8 +702,8 @@ namespace VelvoLin
             bw.BaseStream.Write(fileDat, 0, cnt);
 
             //写图片数据
-            spi_file_head_t spi_we = new spi_file_head_t();
-            byte[] ppt = new byte[Marshal.SizeOf(spi_we)];
+            spi_file_head_t spi_h = new spi_file_head_t();
+            byte[] headBytes = new byte[Marshal.SizeOf(spi_h)];
 
             for (int i = 0; i < maxValidId; i++)
             {
@@ -715,18 +715,18 @@ namespace VelvoLin
                     if (ui_header[i].ui_magic != 0)
                     {
                         //读取图片信息
-                        Buffer.BlockCopy(fileDat, ui_header[i].offset, ppt, 0, Marshal.SizeOf(spi_we));
-                        spi_we = (spi_file_head_t)BytesToStruct(ppt, Marshal.SizeOf(spi_we), spi_we.GetType());
+                        Buffer.BlockCopy(fileDat, ui_header[i].offset, headBytes, 0, Marshal.SizeOf(spi_h));
+                        spi_h = (spi_file_head_t)BytesToStruct(headBytes, Marshal.SizeOf(spi_h), spi_h.GetType());
 
                         //写图像数据包
-                        if (spi_we.magic_num == (UI_BMP_MAGIC_BASE | (uint)i))
+                        if (spi_h.magic_num == (UI_BMP_MAGIC_BASE | (uint)i))
                         {
-                            bw.BaseStream.Write(fileDat, ui_header[i].offset, (int)(spi_we.file_size + Marshal.SizeOf(spi_we)));
+                            bw.BaseStream.Write(fileDat, ui_header[i].offset, (int)(spi_h.file_size + Marshal.SizeOf(spi_h)));
                             ui_header[i].offset = cnt;
-                            cnt = cnt + (int)(spi_we.file_size + Marshal.SizeOf(spi_we));
+                            cnt = cnt + (int)(spi_h.file_size + Marshal.SizeOf(spi_h));
 
                         }
-                        else if (spi_we.magic_num != 0)
+                        else if (spi_h.magic_num != 0)
                             MessageBox.Show("Invalid ID:" + i);
                     }
                 }
@@ -740,15 +740,15 @@ namespace VelvoLin
                     int ret = generatePicDat(ui_header[i].x_width, ui_header[i].y_height, url_array[i], dat, false);
                     if (ret > 0)
                     {
-                        spi_we.magic_num = UI_BMP_MAGIC_BASE | (uint)i;
-                        spi_we.file_size = (uint)ret;
-                        ppt = StructToBytes(spi_we);
+                        spi_h.magic_num = UI_BMP_MAGIC_BASE | (uint)i;
+                        spi_h.file_size = (uint)ret;
+                        headBytes = StructToBytes(spi_h);
 
                         //写图像数据包
-                        bw.BaseStream.Write(ppt, 0, ppt.Length);
+                        bw.BaseStream.Write(headBytes, 0, headBytes.Length);
                         bw.BaseStream.Write(dat, 0, ret);
                         ui_header[i].offset = cnt;
-                        cnt = cnt + ppt.Length + ret;
+                        cnt = cnt + headBytes.Length + ret;
                     }
                     else
                     {
@@ -762,19 +762,19 @@ namespace VelvoLin
 
             //写文件头信息
             bw.BaseStream.Position = 0;
-            spi_we.magic_num = origUIMagicNumber;
+            spi_h.magic_num = origUIMagicNumber;
             // file_size counts everything after the 8-byte header. origUIMagicNumber keeps the
             // loaded file's header magic.
-            spi_we.file_size = (uint)(cnt - 8);
-            ppt = StructToBytes(spi_we);
-            bw.BaseStream.Write(ppt, 0, ppt.Length);
+            spi_h.file_size = (uint)(cnt - 8);
+            headBytes = StructToBytes(spi_h);
+            bw.BaseStream.Write(headBytes, 0, headBytes.Length);
 
             //写图片头信息
             for (int i = 0; i < maxValidId; i++)
             {
 
-                ppt = StructToBytes(ui_header[i]);
-                bw.BaseStream.Write(ppt, 0, ppt.Length);
+                headBytes = StructToBytes(ui_header[i]);
+                bw.BaseStream.Write(headBytes, 0, headBytes.Length);
             }
 
             bw.Close();
@@ -886,17 +886,17 @@ namespace VelvoLin
                 return;
             }
             byte[] picdat = new byte[logoW * logoH * 2];
-            spi_file_head_t spi_we;
+            spi_file_head_t spi_h;
             // A logo file is one header with a magic ending in 0x0b, followed directly by the
             // run-length data, with no entry table.
-            spi_we.magic_num = SPI_FILE_MAGIC_BASE | 0x0b;
+            spi_h.magic_num = SPI_FILE_MAGIC_BASE | 0x0b;
 
             //生成图片的图像数据
             int imgSize = generatePicDat(logoW, logoH, textBoxLogo.Text, picdat, false);
 
             if (imgSize > 0)
             {
-                spi_we.file_size = (uint)imgSize;
+                spi_h.file_size = (uint)imgSize;
                 string outputPath = System.IO.Path.GetDirectoryName(textBoxLogo.Text);
                 string inputFileName = System.IO.Path.GetFileNameWithoutExtension(textBoxLogo.Text);
                 string outputFileName = outputPath + "\\" + inputFileName + "_" + logoW + "x" + logoH + ".logo";
@@ -913,7 +913,7 @@ namespace VelvoLin
                 }
 
                 //写文件头信息
-                byte[] dat = StructToBytes(spi_we);
+                byte[] dat = StructToBytes(spi_h);
                 bw.BaseStream.Write(dat, 0, dat.Length);
 
                 bw.BaseStream.Write(picdat, 0, imgSize);
@@ -983,21 +983,21 @@ namespace VelvoLin
             // buttonGenerateUI_Click, zero bytes hold the header and table's place until the frame
             // offsets are known.
             ui_head_t[] ui_header = new ui_head_t[picNums + 1];
-            byte[] chbbb = new byte[cnt];
-            bw.BaseStream.Write(chbbb, 0, cnt);
+            byte[] placeholder = new byte[cnt];
+            bw.BaseStream.Write(placeholder, 0, cnt);
 
-            spi_file_head_t spi_we = new spi_file_head_t();
-            byte[] ppt = new byte[Marshal.SizeOf(spi_we)];
+            spi_file_head_t spi_h = new spi_file_head_t();
+            byte[] headBytes = new byte[Marshal.SizeOf(spi_h)];
 
             // The frame size comes from the logo width and height boxes.
             int ww = 0;
             int hh = 0;
-            UInt32 currdelay = 0;
+            UInt32 frameRate = 0;
             try
             {
                 ww = Convert.ToInt32(textBoxLogoWidth.Text);
                 hh = Convert.ToInt32(textBoxLogoHeight.Text);
-                currdelay = Convert.ToUInt32(textBoxAnimationRate.Text);
+                frameRate = Convert.ToUInt32(textBoxAnimationRate.Text);
             }
             catch (Exception)
             {
@@ -1020,19 +1020,19 @@ namespace VelvoLin
                 int ret = generatePicDat(ui_header[k].x_width, ui_header[k].y_height, pics[i], dat, (bool)checkBoxAnimation.IsChecked);
                 if (ret > 0)
                 {
-                    spi_we.magic_num = UI_BMP_MAGIC_BASE | (uint)k;
-                    spi_we.file_size = (uint)ret;
-                    ppt = StructToBytes(spi_we);
+                    spi_h.magic_num = UI_BMP_MAGIC_BASE | (uint)k;
+                    spi_h.file_size = (uint)ret;
+                    headBytes = StructToBytes(spi_h);
 
                     //写图像数据包
-                    bw.BaseStream.Write(ppt, 0, ppt.Length);
+                    bw.BaseStream.Write(headBytes, 0, headBytes.Length);
                     bw.BaseStream.Write(dat, 0, ret);
                     ui_header[k].offset = cnt;
 
                     // reserved holds the frame delay in milliseconds. A rate of 5 gives 1000 / 5 =
                     // 200, and a rate of 0 falls back to 200.
-                    ui_header[k].reserved = currdelay > 0 ? 1000 / currdelay : 200;
-                    cnt = cnt + ppt.Length + ret;
+                    ui_header[k].reserved = frameRate > 0 ? 1000 / frameRate : 200;
+                    cnt = cnt + headBytes.Length + ret;
                 }
                 else
                 {
@@ -1046,17 +1046,17 @@ namespace VelvoLin
 
             //写文件头信息
             bw.BaseStream.Position = 0;
-            spi_we.magic_num = SPI_FILE_MAGIC_BASE | 0x0a;
-            spi_we.file_size = (uint)(cnt - 8);
-            ppt = StructToBytes(spi_we);
-            bw.BaseStream.Write(ppt, 0, ppt.Length);
+            spi_h.magic_num = SPI_FILE_MAGIC_BASE | 0x0a;
+            spi_h.file_size = (uint)(cnt - 8);
+            headBytes = StructToBytes(spi_h);
+            bw.BaseStream.Write(headBytes, 0, headBytes.Length);
 
             //写图片头信息
             for (int i = 0; i < picNums + 1; i++)
             {
 
-                ppt = StructToBytes(ui_header[i]);
-                bw.BaseStream.Write(ppt, 0, ppt.Length);
+                headBytes = StructToBytes(ui_header[i]);
+                bw.BaseStream.Write(headBytes, 0, headBytes.Length);
             }
 
             bw.Close();

@@ -267,9 +267,7 @@ namespace VelvoLin
                     // With "Keep page pictures" checked, each page keeps its own __<id>.bmp beside
                     // the UI file; otherwise every page reuses one temporary file.
                     string exportFileName = System.IO.Path.GetDirectoryName(textBoxOriginalUI.Text) + fileName;
-                    bool rtn = GetDataPicture(t_ui_h.x_width, t_ui_h.y_height, pictureDat, exportFileName);
-
-                    if (rtn)
+                    if (GetDataPicture(t_ui_h.x_width, t_ui_h.y_height, pictureDat, exportFileName))
                     {
                         BitmapImage bi = new BitmapImage();
                         // This stream is kept open while the page is shown and is closed at the
@@ -367,9 +365,9 @@ namespace VelvoLin
                                 break;
                             }
 
-                            byte[] dat1 = new byte[Marshal.SizeOf(new ui_head_t())];
-                            Buffer.BlockCopy(fileDat, cnt + 8 + Marshal.SizeOf(new ui_head_t()), dat1, 0, Marshal.SizeOf(new ui_head_t()));
-                            ui_head_t first_h = (ui_head_t)BytesToStruct(dat1, Marshal.SizeOf(new ui_head_t()), typeof(ui_head_t));
+                            byte[] dat1 = new byte[Marshal.SizeOf(typeof(ui_head_t))];
+                            Buffer.BlockCopy(fileDat, cnt + 8 + Marshal.SizeOf(typeof(ui_head_t)), dat1, 0, Marshal.SizeOf(typeof(ui_head_t)));
+                            ui_head_t first_h = (ui_head_t)BytesToStruct(dat1, Marshal.SizeOf(typeof(ui_head_t)), typeof(ui_head_t));
                             // A part without a valid entry 1 writes no file, but cnt still moves
                             // past it.
                             if (first_h.ui_magic == (UI_BMP_MAGIC_BASE | 0x01))
@@ -483,7 +481,7 @@ namespace VelvoLin
                     {
                         // Each 5- or 6-bit channel is shifted up to 8 bits, so full intensity
                         // comes out as 248 or 252, not 255. 0xF800 decodes to (248, 0, 0).
-                        cl = System.Drawing.Color.FromArgb((int)((colour >> (B_BITS + G_BITS)) & B_MASK) << 3, (int)((colour >> B_BITS) & G_MASK) << 2, (int)(colour & B_MASK) << 3);
+                        cl = System.Drawing.Color.FromArgb(((colour >> (B_BITS + G_BITS)) & R_MASK) << 3, ((colour >> B_BITS) & G_MASK) << 2, (colour & B_MASK) << 3);
 
                         bitm.SetPixel(index % w, index / w, cl);
                         index++;
@@ -856,7 +854,6 @@ namespace VelvoLin
         {
             textBoxLogoHeight.IsEnabled = true;
             textBoxLogoWidth.IsEnabled = true;
-            return;
         }
 
         //根据所选图片生成logo
@@ -940,7 +937,7 @@ namespace VelvoLin
             // sort images by number in filename ascending;
             try
             {
-                pics = pics.OrderBy(s => Int32.Parse(Regex.Match(System.IO.Path.GetFileName(s), @"\d+").Value)).ToArray<string>();
+                pics = pics.OrderBy(s => Int32.Parse(Regex.Match(System.IO.Path.GetFileName(s), @"\d+").Value)).ToArray();
             }
             catch (Exception)
             {

@@ -815,7 +815,7 @@ namespace VelvoLin
         {
             // This handler runs inside InitializeComponent because the button is checked in the
             // XAML before the text boxes declared after it exist, so they may still be null.
-            if (textBoxLogoHeight != null && textBoxLogoHeight != null)
+            if (textBoxLogoHeight != null && textBoxLogoWidth != null)
             {
                 textBoxLogoHeight.IsEnabled = false;
                 textBoxLogoWidth.IsEnabled = false;
